@@ -1,0 +1,206 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Parallax : MonoBehaviour
+{
+    [Header("Parallax")]
+    [Tooltip("Сила параллакса по X. 0 = почти не двигается на экране (далеко), 1 = двигается как уровень (близко).")]
+    [Range(0f, 1f)]
+    public float parallaxStrengthX = 0.2f;
+
+    [Tooltip("Сила параллакса по Y. Обычно 0 для сайдскроллера.")]
+    [Range(0f, 1f)]
+    public float parallaxStrengthY = 0f;
+
+    [Header("Tiling")]
+    [Tooltip("Включить бесконечное тайлинг-переиспользование")]
+    public bool infiniteHorizontal = true;
+
+    [Tooltip("Сколько сегментов держать слева/справа от центра")]
+    [Min(1)]
+    public int copiesPerSide = 2;
+
+    [Tooltip("Автоматически определить ширину из Renderer bounds")]
+    public bool autoDetectWidth = true;
+
+    [Tooltip("Ширина одного сегмента (если autoDetectWidth выключен)")]
+    public float segmentWidth = 20f;
+
+    private Transform cam;
+    private Vector3 originalBasePos;
+    private float width;
+
+    /// <summary>
+    /// Holds a value no real index should reach, so the first LateUpdate comparison sees a change.
+    /// </summary>
+    private int lastCenterIndex = int.MinValue;
+
+    // порядок: [-copies ... center ... +copies], где center = индекс copies
+    private readonly List<Transform> segments = new List<Transform>();
+
+    void Awake()
+    {
+        // Captured in Awake because Start and LateUpdate later move this transform; every position
+        // is computed from this original.
+        originalBasePos = transform.position;
+    }
+
+    void Start()
+    {
+        cam = Camera.main != null ? Camera.main.transform : null;
+        if (cam == null)
+        {
+            Debug.LogError("[Parallax] Camera.main не найден. Отключаюсь.");
+            enabled = false;
+            return;
+        }
+
+        width = autoDetectWidth ? CalculateWidth() : segmentWidth;
+
+        // Width is a divisor in the slot index, so it must stay positive.
+        if (width <= 0.0001f)
+        {
+            Debug.LogWarning($"[Parallax] {name}: не удалось определить ширину, использую segmentWidth={segmentWidth}");
+            width = Mathf.Max(0.0001f, segmentWidth);
+        }
+
+        if (infiniteHorizontal)
+            BuildPool();
+        else
+        {
+            segments.Clear();
+            segments.Add(transform);
+        }
+
+        ForceUpdatePositions();
+    }
+
+    float CalculateWidth()
+    {
+        var renderers = GetComponentsInChildren<Renderer>();
+        if (renderers.Length == 0) return 0f;
+
+        float minX = float.MaxValue;
+        float maxX = float.MinValue;
+
+        foreach (var r in renderers)
+        {
+            if (r == null) continue;
+            minX = Mathf.Min(minX, r.bounds.min.x);
+            maxX = Mathf.Max(maxX, r.bounds.max.x);
+        }
+
+        float w = maxX - minX;
+        // A zero result makes Start fall back to segmentWidth.
+        return (w > 0.0001f) ? w : 0f;
+    }
+
+    void BuildPool()
+    {
+        segments.Clear();
+
+        // center — текущий объект
+        segments.Add(transform);
+
+        for (int i = 1; i <= copiesPerSide; i++)
+        {
+            // Inserting at the front keeps the left copies ordered from farthest left to nearest.
+            segments.Insert(0, CreateCopy(-i).transform);
+            segments.Add(CreateCopy(i).transform);
+        }
+    }
+
+    GameObject CreateCopy(int index)
+    {
+        // The clone has the same parent, so its world positions share this object's space.
+        var clone = Instantiate(gameObject, transform.parent);
+        clone.name = gameObject.name + "_copy_" + index;
+
+        // у клонов не нужен этот компонент, иначе каждый будет ворочаться
+        var p = clone.GetComponent<Parallax>();
+        // Destroy takes effect at the end of the frame, so the clone's own Start does not run and
+        // it never builds a pool.
+        if (p != null) Destroy(p);
+
+        return clone;
+    }
+
+    void LateUpdate()
+    {
+        if (cam == null) return;
+
+        // смещение: parallax=0 => двигается как камера; parallax=1 => статичен
+        float movementX = 1f - parallaxStrengthX;
+        float movementY = 1f - parallaxStrengthY;
+
+        float parallaxCamX = cam.position.x * movementX;
+        float parallaxCamY = cam.position.y * movementY;
+
+        // Index of the segment slot holding the parallax-shifted camera X. E.g. camera X 50,
+        // strength 0.2, base X 0, width 20: 50*0.8 = 40, 40/20 = 2, so the centre segment sits at
+        // X 40.
+        int centerIndex = Mathf.FloorToInt((parallaxCamX - originalBasePos.x) / width);
+
+        // X positions are rewritten only when the camera crosses into a new slot, so segments step
+        // by whole widths rather than sliding each frame.
+        if (centerIndex != lastCenterIndex)
+        {
+            lastCenterIndex = centerIndex;
+            UpdateSegmentPositions(centerIndex, parallaxCamX, parallaxCamY);
+        }
+        else
+        {
+            // даже без сброса центра — обновляем Y, если он реально используется
+            if (parallaxStrengthY > 0.0001f)
+            {
+                // Works out to base Y minus strength times camera Y, the same value
+                // UpdateSegmentPositions uses for Y.
+                float newY = originalBasePos.y + (parallaxCamY - cam.position.y);
+                for (int i = 0; i < segments.Count; i++)
+                {
+                    if (segments[i] == null) continue;
+                    var p = segments[i].position;
+                    p.y = newY;
+                    segments[i].position = p;
+                }
+            }
+        }
+    }
+
+    void ForceUpdatePositions()
+    {
+        if (cam == null) return;
+
+        float movementX = 1f - parallaxStrengthX;
+        float movementY = 1f - parallaxStrengthY;
+
+        float parallaxCamX = cam.position.x * movementX;
+        float parallaxCamY = cam.position.y * movementY;
+
+        int centerIndex = Mathf.FloorToInt((parallaxCamX - originalBasePos.x) / width);
+        lastCenterIndex = centerIndex;
+        UpdateSegmentPositions(centerIndex, parallaxCamX, parallaxCamY);
+    }
+
+    void UpdateSegmentPositions(int centerIndex, float parallaxCamX, float parallaxCamY)
+    {
+        float baseX = originalBasePos.x + centerIndex * width;
+
+        float baseY = originalBasePos.y + (parallaxCamY - cam.position.y);
+
+        int half = copiesPerSide;
+
+        for (int i = 0; i < segments.Count; i++)
+        {
+            if (segments[i] == null) continue;
+
+            // The centre segment is at list index copiesPerSide, so relative runs from
+            // -copiesPerSide to +copiesPerSide.
+            int relative = i - half;
+            float x = baseX + relative * width;
+
+            // Z is kept so draw order set in the scene is preserved.
+            segments[i].position = new Vector3(x, baseY, segments[i].position.z);
+        }
+    }
+}
