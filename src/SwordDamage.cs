@@ -402,9 +402,9 @@ public class SwordDamage : MonoBehaviour
                     hitPoint,
                     orbColor,
                     orbSize,
-                    duration: lifeStealFlyDuration + Random.Range(-0.05f, 0.1f),
-                    arcHeight: lifeStealFlyArc + Random.Range(25f, 85f),
-                    delaySec: delay);
+                    flyDuration: lifeStealFlyDuration + Random.Range(-0.05f, 0.1f),
+                    arc: lifeStealFlyArc + Random.Range(25f, 85f),
+                    delay: delay);
             }
         }
     }
