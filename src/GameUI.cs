@@ -517,7 +517,7 @@ public class GameUI : MonoBehaviour
         if (progressText != null)
         {
             // Если идёт волновая система и она ещё не завершена
-            if (waveManager != null && !waveManager.AllWavesCompleted)
+            if (waveManager != null && !waveManager.IsTriggerModeEnabled && !waveManager.AllWavesCompleted)
             {
                 // CurrentWave may be 0 before the first wave starts, so the label shows at least
                 // 1.
