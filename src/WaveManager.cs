@@ -622,7 +622,7 @@ public class WaveManager : MonoBehaviour
     /// </summary>
     public void KillAllEnemies()
     {
-        foreach (var enemy in activeEnemies)
+        foreach (var enemy in activeEnemies.ToArray())
         {
             if (enemy != null)
             {
