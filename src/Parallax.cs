@@ -188,14 +188,14 @@ public class Parallax : MonoBehaviour
 
         float baseY = originalBasePos.y + (parallaxCamY - cam.position.y);
 
-        int half = copiesPerSide;
+        int half = segments.Count / 2;
 
         for (int i = 0; i < segments.Count; i++)
         {
             if (segments[i] == null) continue;
 
-            // The centre segment is at list index copiesPerSide, so relative runs from
-            // -copiesPerSide to +copiesPerSide.
+            // The centre segment is in the middle of the list (index copiesPerSide when tiling,
+            // 0 when the object stands alone), so relative runs from -half to +half.
             int relative = i - half;
             float x = baseX + relative * width;
 
