@@ -296,24 +296,17 @@ namespace UnityEngine
                     events.Add((key.Item1, key.Item2, touching.ContainsKey(key) ? "Stay2D" : "Enter2D"));
                 }
             foreach (var pair in touching)
-                if (!now.ContainsKey(pair.Key) && pair.Key.Item1 != null && pair.Key.Item2 != null)
-                    events.Add((pair.Key.Item1, pair.Key.Item2, "Exit2D"));
+                if (!now.ContainsKey(pair.Key)) events.Add((pair.Key.Item1, pair.Key.Item2, "Exit2D"));
             var previous = touching;
             touching = now;
 
             foreach ((Collider2D a, Collider2D b, string stage) in events)
             {
                 bool trigger = now.TryGetValue((a, b), out bool t) ? t : previous[(a, b)];
-                if (trigger)
-                {
-                    Engine.SendToObject(a.gameObject, "OnTrigger" + stage, b);
-                    Engine.SendToObject(b.gameObject, "OnTrigger" + stage, a);
-                }
-                else
-                {
-                    Engine.SendToObject(a.gameObject, "OnCollision" + stage, Contact(a, b));
-                    Engine.SendToObject(b.gameObject, "OnCollision" + stage, Contact(b, a));
-                }
+                string message = (trigger ? "OnTrigger" : "OnCollision") + stage;
+                // A pair ends too when one side is destroyed: only the one left hears of it.
+                if (a != null) Engine.SendToObject(a.gameObject, message, trigger ? (object)b : Contact(a, b));
+                if (b != null) Engine.SendToObject(b.gameObject, message, trigger ? (object)a : Contact(b, a));
             }
 
             foreach (Collider2D a in colliders)
