@@ -171,7 +171,8 @@ public static class Scenes
         return go;
     }
 
-    static GameObject Enemy<TBrain>(string name, Transform prefabs) where TBrain : Component
+    /// <summary>An enemy prefab: body, solid box, trigger reach, sprite with flash, health and the given brain.</summary>
+    public static GameObject Enemy<TBrain>(string name, Transform prefabs) where TBrain : Component
     {
         var go = new GameObject(name);
         go.transform.SetParent(prefabs, false);

@@ -44,6 +44,28 @@ public abstract class EngineTest
         return go.AddComponent<HeroController>().SetField("wallLayer", GroundMask);
     }
 
+    /// <summary>A hero on a kinematic body: he stays where he is put, yet still touches triggers and enemies.</summary>
+    protected static HeroController MakeStillHero(float x, float y = -2f)
+    {
+        HeroController hero = MakeHero(x, y);
+        hero.GetComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+        return hero;
+    }
+
+    /// <summary>A canvas with a GameUI whose named text fields (e.g. "progressText") hold the returned texts.</summary>
+    protected static TMPro.TextMeshProUGUI[] MakeHud(params string[] textFields)
+    {
+        var ui = new GameObject("Canvas", typeof(Canvas)).AddComponent<GameUI>();
+        var texts = new TMPro.TextMeshProUGUI[textFields.Length];
+        for (int i = 0; i < texts.Length; i++)
+        {
+            texts[i] = new GameObject(textFields[i]).AddComponent<TMPro.TextMeshProUGUI>();
+            texts[i].transform.SetParent(ui.transform);
+            ui.SetField(textFields[i], texts[i]);
+        }
+        return texts;
+    }
+
     /// <summary>An object kept under an inactive holder, as a prefab asset is: its scripts never run.</summary>
     protected static GameObject MakePrefab(string name)
     {
@@ -54,44 +76,34 @@ public abstract class EngineTest
         return go;
     }
 
-    /// <summary>An enemy prefab: body, solid box, trigger reach, sprite with flash, health and the given brain.</summary>
+    /// <summary>An enemy prefab as the levels hold it.</summary>
     protected static GameObject MakeEnemyPrefab<TBrain>(string name) where TBrain : Component
     {
-        GameObject go = MakePrefab(name);
-        go.AddComponent<SpriteRenderer>();
-        go.AddComponent<BoxCollider2D>();
-        var reach = go.AddComponent<CircleCollider2D>();
-        reach.isTrigger = true;
-        reach.radius = 0.8f;
-        go.AddComponent<FlashEffect>();
-        go.AddComponent<TBrain>();
-        return go;
-    }
-
-    /// <summary>
-    /// An AudioManager with one clip per category, one-shots stacked (no overlap rule), so each
-    /// accepted play counts on its source: [0] swing, [1] hit, [2] impact, [3] slice, [4] scream.
-    /// </summary>
-    protected static AudioSource[] MakeAudio()
-    {
-        var audio = new GameObject("Audio").AddComponent<AudioManager>();
-        foreach (string list in new[] { "swordSwings", "swordHits", "swordImpacts", "swordSlices", "heroScreams" })
-            audio.SetField(list, new System.Collections.Generic.List<AudioClip> { AudioClip.Create(list, 100, 1, 1000, false) });
-        audio.SetField("preventOverlapPerCategory", false);
-        return audio.GetComponents<AudioSource>();
+        var holder = new GameObject("Prefabs");
+        holder.SetActive(false);
+        return Scenes.Enemy<TBrain>(name, holder.transform);
     }
 
     /// <summary>Puts the mouse over a world point of the main camera.</summary>
     protected static void Aim(float x, float y) =>
         UnityEngine.InputSystem.Mouse.current.position.value = Camera.main.WorldToScreenPoint(new Vector3(x, y, 0f));
 
-    /// <summary>A mouse-driven sword blade (0.2 x 1 box) with the mouse already over it; needs a camera.</summary>
+    /// <summary>A 0.2 x 2 sword on a body, following the mouse, that knows the ground layer.</summary>
     protected static SwordController MakeSword(float x, float y)
     {
         var go = new GameObject("Sword");
         go.transform.position = new Vector3(x, y, 0f);
-        go.AddComponent<BoxCollider2D>().size = new Vector2(0.2f, 1f);
+        go.AddComponent<BoxCollider2D>().size = new Vector2(0.2f, 2f);
         Aim(x, y);
         return go.AddComponent<SwordController>().SetField("groundLayer", GroundMask);
+    }
+
+    /// <summary>An AudioManager with one silent clip in every list; its sources in category order (swing, hit, impact, slice, scream, music, deflect).</summary>
+    protected static AudioSource[] MakeAudio()
+    {
+        AudioManager audio = new GameObject("AudioManager").AddComponent<AudioManager>();
+        foreach (string list in new[] { "swordSwings", "swordHits", "swordImpacts", "swordSlices", "heroScreams", "projectileDeflects" })
+            audio.GetField<System.Collections.Generic.List<AudioClip>>(list).Add(AudioClip.Create(list, 4410, 1, 44100, false));
+        return audio.GetComponents<AudioSource>();
     }
 }
