@@ -66,11 +66,8 @@ namespace UnityEngine
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
-        public static Vector3 down => new Vector3(0f, -1f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => System.MathF.Sqrt(x * x + y * y + z * z);
@@ -84,15 +81,8 @@ namespace UnityEngine
             }
         }
 
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) =>
             new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-        }
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
@@ -195,12 +185,10 @@ namespace UnityEngine
         public static Color green => new Color(0f, 1f, 0f, 1f);
         public static Color blue => new Color(0f, 0f, 1f, 1f);
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f, 1f);
         public static Color yellow => new Color(1f, 0.92f, 0.016f, 1f);
         public static Color cyan => new Color(0f, 1f, 1f, 1f);
         public static Color magenta => new Color(1f, 0f, 1f, 1f);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public static Color Lerp(Color a, Color b, float t)
         {
@@ -232,7 +220,6 @@ namespace UnityEngine
         public float width { get => _width; set => _width = value; }
         public float height { get => _height; set => _height = value; }
         public Vector2 size => new Vector2(_width, _height);
-        public Vector2 center => new Vector2(_x + _width * 0.5f, _y + _height * 0.5f);
     }
 
     public struct Bounds
@@ -246,12 +233,6 @@ namespace UnityEngine
         public Vector3 extents => _size * 0.5f;
         public Vector3 min => _center - extents;
         public Vector3 max => _center + extents;
-
-        public bool Intersects(Bounds other)
-        {
-            Vector3 a0 = min, a1 = max, b0 = other.min, b1 = other.max;
-            return a0.x <= b1.x && a1.x >= b0.x && a0.y <= b1.y && a1.y >= b0.y && a0.z <= b1.z && a1.z >= b0.z;
-        }
     }
 
     public static class Mathf
@@ -259,14 +240,11 @@ namespace UnityEngine
         public const float PI = 3.14159265358979f;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
-        public const float Infinity = float.PositiveInfinity;
-        public const float Epsilon = float.Epsilon;
 
         public static float Sin(float f) => System.MathF.Sin(f);
         public static float Cos(float f) => System.MathF.Cos(f);
         public static float Sqrt(float f) => System.MathF.Sqrt(f);
         public static float Abs(float f) => System.Math.Abs(f);
-        public static int Abs(int v) => System.Math.Abs(v);
         public static float Atan2(float y, float x) => System.MathF.Atan2(y, x);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Min(float a, float b) => a < b ? a : b;
@@ -279,7 +257,6 @@ namespace UnityEngine
         public static float Clamp01(float value) => value < 0f ? 0f : (value > 1f ? 1f : value);
 
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
         public static float InverseLerp(float a, float b, float value) => a == b ? 0f : Clamp01((value - a) / (b - a));
 
         public static float MoveTowards(float current, float target, float maxDelta) =>
@@ -300,9 +277,6 @@ namespace UnityEngine
         public static int RoundToInt(float f) => (int)System.Math.Round(f);
         public static int FloorToInt(float f) => (int)System.MathF.Floor(f);
         public static int CeilToInt(float f) => (int)System.MathF.Ceiling(f);
-
-        public static bool Approximately(float a, float b) =>
-            Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
     }
 
     public static class Random
@@ -314,7 +288,7 @@ namespace UnityEngine
         public static float Range(float min, float max) => min + (float)((max - min) * _rng.NextDouble());
         public static int Range(int min, int max) => max <= min ? min : _rng.Next(min, max);
 
-        public static float value => (float)_rng.NextDouble();
+        static float value => (float)_rng.NextDouble();
 
         public static Vector2 insideUnitCircle
         {

@@ -63,8 +63,6 @@ namespace UnityEngine
         internal bool persistent;
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params System.Type[] componentTypes)
         {
             this.name = name;

@@ -100,7 +100,6 @@ namespace UnityEngine
     {
         public float friction = 0.4f;
         public float bounciness;
-        public PhysicsMaterial2D() { }
         public PhysicsMaterial2D(string name) { this.name = name; }
     }
 
@@ -186,7 +185,6 @@ namespace UnityEngine
     {
         internal ContactPoint2D contact;
         public Collider2D collider { get; internal set; }
-        public Collider2D otherCollider { get; internal set; }
         public Vector2 relativeVelocity { get; internal set; }
         public GameObject gameObject => collider.gameObject;
         public Transform transform => collider.transform;
@@ -348,7 +346,6 @@ namespace UnityEngine
             return new Collision2D
             {
                 collider = other,
-                otherCollider = self,
                 relativeVelocity = (ro != null ? ro.stepVelocity : Vector2.zero) - (rs != null ? rs.stepVelocity : Vector2.zero),
                 contact = new ContactPoint2D { point = point, normal = push.normalized },
             };

@@ -84,25 +84,16 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
         public TextureWrapMode wrapMode;
         public FilterMode filterMode;
     }
 
+    /// <summary>Pixels are not kept: nothing is drawn.</summary>
     public class Texture2D : Texture
     {
-        readonly Color[] pixels;
+        public Texture2D(int width, int height, TextureFormat format = TextureFormat.RGBA32, bool mipChain = true) { }
 
-        public Texture2D(int width, int height, TextureFormat format = TextureFormat.RGBA32, bool mipChain = true)
-        {
-            this.width = width;
-            this.height = height;
-            pixels = new Color[width * height];
-        }
-
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
+        public void SetPixel(int x, int y, Color color) { }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
@@ -116,11 +107,7 @@ namespace UnityEngine
             new Sprite { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit };
     }
 
-    public class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { this.name = name; }
-    }
+    public class Font : Object { }
 
     public class Renderer : Component
     {
@@ -168,7 +155,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
     }
 
     public class TrailRenderer : Renderer
