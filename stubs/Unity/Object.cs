@@ -191,7 +191,7 @@ namespace UnityEngine
         {
             var c = new Coroutine(routine);
             coroutines.Add(c);
-            c.Advance(this);
+            c.Advance();
             return c;
         }
 
@@ -226,7 +226,7 @@ namespace UnityEngine
 
         internal bool Ready => !done && Time.frameCount >= resumeFrame && Time.time >= resumeTime;
 
-        internal void Advance(MonoBehaviour owner)
+        internal void Advance()
         {
             try
             {
