@@ -156,11 +156,13 @@ public static class Scenes
         layer.AddComponent<Parallax>();
     }
 
-    static void BuildAudio()
+    /// <summary>The AudioManager with one silent clip in every list.</summary>
+    public static AudioManager BuildAudio()
     {
         AudioManager audio = new GameObject("AudioManager").AddComponent<AudioManager>();
         foreach (string list in new[] { "swordSwings", "swordHits", "swordImpacts", "swordSlices", "heroScreams", "projectileDeflects", "musicTracks" })
             audio.GetField<List<AudioClip>>(list).Add(AudioClip.Create(list, 4410, 1, 44100, false));
+        return audio;
     }
 
     static GameObject Effect(string name, Transform prefabs)

@@ -98,12 +98,6 @@ public abstract class EngineTest
         return go.AddComponent<SwordController>().SetField("groundLayer", GroundMask);
     }
 
-    /// <summary>An AudioManager with one silent clip in every list; its sources in category order (swing, hit, impact, slice, scream, music, deflect).</summary>
-    protected static AudioSource[] MakeAudio()
-    {
-        AudioManager audio = new GameObject("AudioManager").AddComponent<AudioManager>();
-        foreach (string list in new[] { "swordSwings", "swordHits", "swordImpacts", "swordSlices", "heroScreams", "projectileDeflects" })
-            audio.GetField<System.Collections.Generic.List<AudioClip>>(list).Add(AudioClip.Create(list, 4410, 1, 44100, false));
-        return audio.GetComponents<AudioSource>();
-    }
+    /// <summary>The levels' AudioManager; its sources in category order (swing, hit, impact, slice, scream, music, deflect).</summary>
+    protected static AudioSource[] MakeAudio() => Scenes.BuildAudio().GetComponents<AudioSource>();
 }
