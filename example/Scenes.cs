@@ -99,7 +99,9 @@ public static class Scenes
             for (float x = 12f; x < FinishX(level) - 5f; x += 16f)
                 BuildSpawnTrigger(x, runner, 1 + level / 2, archer);
             BuildWall(30f);
-            new GameObject("FinishLine").AddComponent<FinishLine>().transform.position = new Vector3(FinishX(level), 2.5f, 0f);
+            var finish = new GameObject("FinishLine");
+            finish.transform.position = new Vector3(FinishX(level), 2.5f, 0f);
+            finish.AddComponent<FinishLine>();
         }
 
         BuildHud();

@@ -45,6 +45,7 @@ public class GameFlowTests : EngineTest
         int wins = 0;
         game.OnVictory.AddListener(() => wins++);
         Assert.True(game.IsPlaying);
+        Assert.Equal(Scenes.FinishX(1), Object.FindFirstObjectByType<FinishLine>().GetComponent<LineRenderer>().positions[0].x);
         Teleport(hero, Scenes.FinishX(1) + 1f);
         Engine.Step();
         Engine.Step();
