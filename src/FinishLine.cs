@@ -33,6 +33,11 @@ public class FinishLine : MonoBehaviour
         {
             CreateLineRenderer();
         }
+        else if (spriteRenderer == null)
+        {
+            // A hand-made line alone pulses from its own alpha.
+            baseAlpha = lineRenderer.startColor.a;
+        }
         
         if (spriteRenderer != null)
         {

@@ -36,17 +36,23 @@ public class WorldPiecesTests : EngineTest
     }
 
     [Fact]
-    public void FinishLineKeepsItsSpriteAndPulsesFromItsAlpha()
+    public void FinishLineKeepsAHandMadeVisualAndPulsesFromItsAlpha()
     {
         var go = new GameObject("Finish");
         var sr = go.AddComponent<SpriteRenderer>();
         sr.color = new Color(1f, 0f, 0f, 0.5f);
         go.AddComponent<FinishLine>();
         Assert.Null(go.GetComponent<LineRenderer>());
+        var line = new GameObject("LineFinish").AddComponent<LineRenderer>();
+        line.startColor = new Color(1f, 0.5f, 0f, 0.8f);
+        line.gameObject.AddComponent<FinishLine>();
         var (min, max) = AlphaRange(() => sr.color.a);
         Assert.Equal(0.15f, min, 2);
         Assert.Equal(0.5f, max, 2);
         Assert.Equal(1f, sr.color.r);
+        (min, max) = AlphaRange(() => line.startColor.a);
+        Assert.Equal(0.24f, min, 2);
+        Assert.Equal(0.8f, max, 2);
     }
 
     static AudioClip Clip() => AudioClip.Create("c", 4410, 1, 44100, false);
