@@ -30,11 +30,6 @@ public class Parallax : MonoBehaviour
     private Vector3 originalBasePos;
     private float width;
 
-    /// <summary>
-    /// Holds a value no real index should reach, so the first LateUpdate comparison sees a change.
-    /// </summary>
-    private int lastCenterIndex = int.MinValue;
-
     // порядок: [-copies ... center ... +copies], где center = индекс copies
     private readonly List<Transform> segments = new List<Transform>();
 
@@ -127,6 +122,12 @@ public class Parallax : MonoBehaviour
 
     void LateUpdate()
     {
+        // The layer slides at its own speed, so its place is worked out again every frame.
+        ForceUpdatePositions();
+    }
+
+    void ForceUpdatePositions()
+    {
         if (cam == null) return;
 
         // смещение: parallax=0 => двигается как камера; parallax=1 => статичен
@@ -136,57 +137,17 @@ public class Parallax : MonoBehaviour
         float parallaxCamX = cam.position.x * movementX;
         float parallaxCamY = cam.position.y * movementY;
 
-        // Index of the segment slot holding the parallax-shifted camera X. E.g. camera X 50,
-        // strength 0.2, base X 0, width 20: 50*0.8 = 40, 40/20 = 2, so the centre segment sits at
-        // X 40.
-        int centerIndex = Mathf.FloorToInt((parallaxCamX - originalBasePos.x) / width);
-
-        // X positions are rewritten only when the camera crosses into a new slot, so segments step
-        // by whole widths rather than sliding each frame.
-        if (centerIndex != lastCenterIndex)
-        {
-            lastCenterIndex = centerIndex;
-            UpdateSegmentPositions(centerIndex, parallaxCamX, parallaxCamY);
-        }
-        else
-        {
-            // даже без сброса центра — обновляем Y, если он реально используется
-            if (parallaxStrengthY > 0.0001f)
-            {
-                // Works out to base Y minus strength times camera Y, the same value
-                // UpdateSegmentPositions uses for Y.
-                float newY = originalBasePos.y + (parallaxCamY - cam.position.y);
-                for (int i = 0; i < segments.Count; i++)
-                {
-                    if (segments[i] == null) continue;
-                    var p = segments[i].position;
-                    p.y = newY;
-                    segments[i].position = p;
-                }
-            }
-        }
-    }
-
-    void ForceUpdatePositions()
-    {
-        if (cam == null) return;
-
-        float movementX = 1f - parallaxStrengthX;
-        float movementY = 1f - parallaxStrengthY;
-
-        float parallaxCamX = cam.position.x * movementX;
-        float parallaxCamY = cam.position.y * movementY;
-
-        int centerIndex = Mathf.FloorToInt((parallaxCamX - originalBasePos.x) / width);
-        lastCenterIndex = centerIndex;
+        // Whole widths from the layer's own place to the copy nearest the camera. E.g. camera X 55,
+        // strength 0.2, base X 0, width 20: the layer stands at 44 and the centre copy at 64.
+        int centerIndex = Mathf.RoundToInt((cam.position.x - originalBasePos.x - parallaxCamX) / width);
         UpdateSegmentPositions(centerIndex, parallaxCamX, parallaxCamY);
     }
 
     void UpdateSegmentPositions(int centerIndex, float parallaxCamX, float parallaxCamY)
     {
-        float baseX = originalBasePos.x + centerIndex * width;
+        float baseX = originalBasePos.x + parallaxCamX + centerIndex * width;
 
-        float baseY = originalBasePos.y + (parallaxCamY - cam.position.y);
+        float baseY = originalBasePos.y + parallaxCamY;
 
         int half = segments.Count / 2;
 

@@ -194,7 +194,7 @@ public class WorldPiecesTests : EngineTest
         Resources.FindObjectsOfTypeAll<SpriteRenderer>().Select(r => r.transform.position).OrderBy(p => p.x).ToArray();
 
     [Fact]
-    public void ParallaxTilesCopiesAndStepsThemSlowerThanCamera()
+    public void ParallaxTilesCopiesAroundTheCameraAndSlidesSlowerThanIt()
     {
         var cam = MakeCamera();
         Backdrop();
@@ -202,9 +202,9 @@ public class WorldPiecesTests : EngineTest
         Engine.Step();
         Assert.Single(Resources.FindObjectsOfTypeAll<Parallax>()); // copies lose theirs before Start
         Assert.Equal(new[] { -40f, -20f, 0f, 20f, 40f }, Skies().Select(p => p.x));
-        cam.transform.position = new Vector3(50f, 0f, -10f);
+        cam.transform.position = new Vector3(65f, 0f, -10f);
         Engine.Step();
-        Assert.Equal(new[] { 0f, 20f, 40f, 60f, 80f }, Skies().Select(p => p.x));
+        Assert.Equal(new[] { 32f, 52f, 72f, 92f, 112f }, Skies().Select(p => p.x)); // at 0.8 x 65, around the camera
         Assert.All(Skies(), p => Assert.Equal(new Vector3(p.x, 1f, 5f), p));
     }
 
@@ -216,7 +216,7 @@ public class WorldPiecesTests : EngineTest
         Engine.Step();
         cam.transform.position = new Vector3(1f, 4f, -10f);
         Engine.Step();
-        Assert.All(Skies(), p => Assert.Equal(-1f, p.y, 4));
+        Assert.All(Skies(), p => Assert.Equal(3f, p.y, 4));
     }
 
     [Fact]
