@@ -104,8 +104,8 @@ public class SwordLeverage : MonoBehaviour
         
         // Dividing by the frame time turns the per-frame step into world units per second, so the
         // thresholds below are rates. Moving 0.1 units in a 0.016 s frame gives about 6.25/s,
-        // above minMouseSpeed of 3.
-        mouseVelocity = (mouseWorldPos - previousMouseWorldPos) / Time.deltaTime;
+        // above minMouseSpeed of 3. A frozen frame (hit stop, pause) has no time and measures no speed.
+        mouseVelocity = Time.deltaTime > 0f ? (mouseWorldPos - previousMouseWorldPos) / Time.deltaTime : Vector2.zero;
         
         // This is stored only after the rate is computed. While the game is not playing it stays
         // stale, so the first frame after resuming can give a large jump in the rate.

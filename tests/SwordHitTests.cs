@@ -344,6 +344,20 @@ public class SwordHitTests : EngineTest
         Assert.Equal(2, Clones("Sparks").Length);
     }
 
+    [Fact]
+    public void AFrozenFrameMeasuresNoMouseSpeed()
+    {
+        var hero = MakeHero();
+        MakeLeverSword(hero);
+        Aim(2f, 0f);
+        Run(0.2f);
+        Time.timeScale = 0f; // hit stop or pause
+        Flick(0f, -0.6f, 1);
+        Time.timeScale = 1f;
+        Engine.Step(Step);
+        Assert.InRange(Body(hero).linearVelocity.y, -0.5f, 0.5f);
+    }
+
     [Theory]
     [InlineData(0.6f, 0f, -1.5f, true)] // sideways flick
     [InlineData(0f, 0.6f, -1.5f, false)] // upward flick
