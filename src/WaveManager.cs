@@ -126,7 +126,7 @@ public class WaveManager : MonoBehaviour
     /// True only for a limited wave count once every wave has spawned and no tracked enemy is
     /// alive.
     /// </summary>
-    public bool AllWavesCompleted => TotalWaves > 0 && currentWave >= TotalWaves && enemiesAliveCount == 0;
+    public bool AllWavesCompleted => TotalWaves > 0 && currentWave >= TotalWaves && enemiesRemainingInWave == 0 && enemiesAliveCount == 0;
 
     #endregion Properties
 

@@ -69,6 +69,18 @@ public class WaveTests : EngineTest
     }
 
     [Fact]
+    public void AllWavesCompletedWaitsForTheLastWaveToFinishSpawning()
+    {
+        var waves = WaveMode(Slime()).SetField("totalWaves", 1).SetField("enemiesPerWave", 4).SetField("spawnPerTick", 2);
+        var spawned = new List<GameObject>();
+        waves.OnEnemySpawned.AddListener(spawned.Add);
+        Run(0.5f);
+        foreach (GameObject enemy in spawned) enemy.GetComponent<EnemyHealth>().InstantKill();
+        Assert.Equal(0, waves.EnemiesAlive);
+        Assert.False(waves.AllWavesCompleted);
+    }
+
+    [Fact]
     public void TypesArePickedByWeightOnceTheirWaveHasCome()
     {
         var waves = WaveMode().SetField("totalWaves", 2).SetField("enemiesPerWave", 100)
