@@ -24,7 +24,6 @@ namespace UnityEngine
         static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
         public static bool operator ==(Object a, Object b) => IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t)
@@ -50,7 +49,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static GameObject Instantiate(GameObject original) => Engine.Clone(original, null, false, default, default);
         public static GameObject Instantiate(GameObject original, Transform parent) => Engine.Clone(original, parent, false, default, default);
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) =>
             Engine.Clone(original, null, true, position, rotation);
@@ -72,7 +70,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; internal set; }
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -206,16 +203,14 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
     /// <summary>A running coroutine: resumes the frame after a null yield, or once scaled time reaches a wait.</summary>
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         readonly IEnumerator routine;
         internal bool done;
@@ -269,7 +264,6 @@ namespace UnityEngine
         }
 
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];

@@ -177,7 +177,6 @@ namespace UnityEngine
     public struct RaycastHit2D
     {
         public Collider2D collider;
-        public Vector2 point;
         public float distance;
     }
 
@@ -246,7 +245,7 @@ namespace UnityEngine
                 float enter = 0f, exit = distance;
                 if (!Slab(origin.x, dir.x, b.min.x, b.max.x, ref enter, ref exit) ||
                     !Slab(origin.y, dir.y, b.min.y, b.max.y, ref enter, ref exit) || enter >= best.distance) continue;
-                best = new RaycastHit2D { collider = c, distance = enter, point = origin + dir * enter };
+                best = new RaycastHit2D { collider = c, distance = enter };
             }
             return best;
         }

@@ -58,14 +58,12 @@ namespace UnityEngine
     {
         readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
         readonly Dictionary<int, float> floats = new Dictionary<int, float>();
-        public Shader shader;
         public Texture mainTexture;
 
-        public Material(Shader shader) { this.shader = shader; name = shader?.name; }
+        public Material(Shader shader) { name = shader?.name; }
 
         public Material(Material source)
         {
-            shader = source.shader;
             mainTexture = source.mainTexture;
             name = source.name;
             colors = new Dictionary<int, Color>(source.colors);
