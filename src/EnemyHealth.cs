@@ -28,7 +28,6 @@ public class EnemyHealth : MonoBehaviour
     private Rigidbody2D rb;
     private FlashEffect flashEffect;
 
-    public float CurrentHealth => currentHealth;
     public bool IsDead => isDead;
 
     private void Awake()

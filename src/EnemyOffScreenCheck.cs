@@ -16,7 +16,6 @@ public class EnemyOffScreenCheck : MonoBehaviour
 
     private EnemyHealth health;
     private Camera mainCamera;
-    private bool handled;
 
     private void Awake()
     {
@@ -31,13 +30,11 @@ public class EnemyOffScreenCheck : MonoBehaviour
 
     private void Update()
     {
-        if (handled || mainCamera == null) return;
+        if (mainCamera == null) return;
         if (health != null && health.IsDead) return;
 
         float leftEdge = mainCamera.ViewportToWorldPoint(new Vector3(0f, 0.5f, 0f)).x;
         if (transform.position.x > leftEdge - offScreenMargin) return;
-
-        handled = true;
 
         HeroController hero = FindFirstObjectByType<HeroController>();
         if (damage > 0 && hero != null)

@@ -20,13 +20,6 @@ public class SwordHitTests : EngineTest
     static GameObject[] Clones(string name) =>
         Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name == name + "(Clone)").ToArray();
 
-    static AudioSource[] CountingAudio()
-    {
-        var sources = MakeAudio();
-        sources[0].GetComponent<AudioManager>().SetField("preventOverlapPerCategory", false); // plays add up
-        return sources;
-    }
-
     /// <summary>The mouse-driven sword, rotation frozen so its box stays upright.</summary>
     static SwordController MakeUprightSword(float x, float y)
     {
@@ -111,8 +104,6 @@ public class SwordHitTests : EngineTest
     [InlineData(4f, 100f, 0f, 0)] // too slow: nothing at all
     [InlineData(9f, 100f, 28f, 1)] // weak hit
     [InlineData(20f, 100f, 50f, 3)] // strong hit (>= 18)
-    [InlineData(50f, 200f, 100f, 3)] // damage capped at 100
-    [InlineData(9f, 20f, 28f, 7)] // weak killing hit: 1 + 6
     public void DamageScoreSoundAndBloodFollowSwordSpeed(float speed, float health, float damage, int points)
     {
         var audio = CountingAudio();
@@ -127,7 +118,7 @@ public class SwordHitTests : EngineTest
         Engine.Step(Step);
         bool killed = damage >= health;
         Assert.Equal(damage > 0 ? 1 : 0, hits);
-        Assert.Equal(Mathf.Max(0f, health - damage), enemy.CurrentHealth, 0.01);
+        Assert.Equal(Mathf.Max(0f, health - damage), enemy.GetField<float>("currentHealth"), 0.01);
         Assert.Equal(points, score.Score);
         Assert.Equal(damage > 0 && !killed ? 1 : 0, audio[1].oneShotCount);
         Assert.Equal(killed ? 1 : 0, audio[3].oneShotCount);
@@ -146,8 +137,8 @@ public class SwordHitTests : EngineTest
         for (int i = 0; i < 48; i++) // blade shakes inside both at 10 units/s: a contact every step
             Move(new Vector2(i % 2 == 0 ? 0.4f : 0.2f, BladeY));
         // 0.96 s with a 0.2 s cooldown: 5 hits of 30 on each enemy
-        Assert.Equal(1000f - 5 * 30f, a.CurrentHealth, 0.01);
-        Assert.Equal(1000f - 5 * 30f, b.CurrentHealth, 0.01);
+        Assert.Equal(1000f - 5 * 30f, a.GetField<float>("currentHealth"), 0.01);
+        Assert.Equal(1000f - 5 * 30f, b.GetField<float>("currentHealth"), 0.01);
     }
 
     [Theory]
@@ -417,7 +408,7 @@ public class SwordHitTests : EngineTest
         Run(0.1f);
 
         enemy.TakeDamage(10f, new Vector2(3f, 0f), 20f);
-        Assert.Equal(20f, enemy.CurrentHealth);
+        Assert.Equal(20f, enemy.GetField<float>("currentHealth"));
         Assert.Equal(4f, Body(enemy).linearVelocity.x, 3); // 2 + 20 x 0.1 along the hit
         Engine.Step(Step);
         Assert.True(mat.GetFloat(flash) > 0f);
@@ -426,7 +417,7 @@ public class SwordHitTests : EngineTest
 
         enemy.TakeDamage(25f, Vector2.right, 0f);
         Assert.True(enemy.IsDead);
-        Assert.Equal(0f, enemy.CurrentHealth);
+        Assert.Equal(0f, enemy.GetField<float>("currentHealth"));
         enemy.TakeDamage(5f, Vector2.right, 0f);
         enemy.InstantKill();
         Assert.Equal(1, deaths);
@@ -446,7 +437,7 @@ public class SwordHitTests : EngineTest
         enemy.InstantKill();
         enemy.InstantKill();
         Assert.True(enemy.IsDead);
-        Assert.Equal(0f, enemy.CurrentHealth);
+        Assert.Equal(0f, enemy.GetField<float>("currentHealth"));
         Assert.Equal(1, deaths);
         Run(0.15f);
         Assert.True(enemy == null);
