@@ -100,4 +100,12 @@ public abstract class EngineTest
 
     /// <summary>The levels' AudioManager; its sources in category order (swing, hit, impact, slice, scream, music, deflect).</summary>
     protected static AudioSource[] MakeAudio() => Scenes.BuildAudio().GetComponents<AudioSource>();
+
+    /// <summary>The levels' AudioManager with overlap allowed, so that every play adds up.</summary>
+    protected static AudioSource[] CountingAudio()
+    {
+        var sources = MakeAudio();
+        sources[0].GetComponent<AudioManager>().SetField("preventOverlapPerCategory", false);
+        return sources;
+    }
 }

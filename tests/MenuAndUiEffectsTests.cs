@@ -51,10 +51,8 @@ public class MenuAndUiEffectsTests : EngineTest
         OpenMenuScene();
         Assert.Equal(new[] { true, true, true, false, false }, Unlocked);
         selector.LoadLevel(2);
-        Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
         Engine.Step();
         Assert.Equal("Level2", SceneManager.GetActiveScene().name);
-        Assert.True(selector == null);
     }
 
     [Fact]

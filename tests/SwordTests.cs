@@ -268,13 +268,6 @@ public class SwordTests : EngineTest
 
     // --- SwordTrailController ---
 
-    static AudioSource[] CountingAudio()
-    {
-        var sources = MakeAudio();
-        sources[0].GetComponent<AudioManager>().SetField("preventOverlapPerCategory", false); // plays add up
-        return sources;
-    }
-
     static TrailRenderer MakeTrail(SwordController sword)
     {
         var go = new GameObject("Trail");
