@@ -116,6 +116,17 @@ public class GameFeelManager : MonoBehaviour
         hitStopCoroutine = null;
     }
     
+    private void OnDisable()
+    {
+        // A hitstop cut off by disabling or destroying the manager (e.g. a scene load) gives the
+        // time scale back, since its coroutine will never reach the end that restores it.
+        if (hitStopCoroutine != null)
+        {
+            Time.timeScale = savedTimeScale;
+            hitStopCoroutine = null;
+        }
+    }
+    
     /// <summary>
     /// Запустить тряску камеры.
     /// </summary>

@@ -224,9 +224,9 @@ public class SwordLeverage : MonoBehaviour
             }
 
             // Применяем силу к герою через его Rigidbody (Force mode для постоянного давления)
-            Vector2 leverageVector = forceDirection * baseForce * Time.fixedDeltaTime;
-            // Force mode already scales by the step time, and the value was also multiplied by
-            // fixedDeltaTime. At 50 Hz a capped 25 becomes 0.5 of force per step.
+            Vector2 leverageVector = forceDirection * baseForce;
+            // Force mode scales by the step time itself. At 50 Hz a capped 25 on a hero of mass 1
+            // adds 0.5 to his speed each step, more than gravity takes.
             heroRigidbody.AddForce(leverageVector, ForceMode2D.Force);
 
             if (showDebug)

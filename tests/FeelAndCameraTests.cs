@@ -43,6 +43,10 @@ public class FeelAndCameraTests : EngineTest
         Assert.Equal(0f, Time.timeScale);
         Run(0.06f);
         Assert.Equal(0.5f, Time.timeScale);
+        feel.HitStop(0.1f);
+        Object.Destroy(feel.gameObject); // e.g. a scene load during the hit stop
+        Engine.Step();
+        Assert.Equal(0.5f, Time.timeScale);
     }
 
     [Fact]

@@ -327,7 +327,7 @@ public class SwordHitTests : EngineTest
         Assert.Equal(18f + 1.5f - 9.81f * Step, rb.linearVelocity.y, 2); // 18 + (30 - 15) x 0.1
         Assert.Single(Clones("Sparks"));
         Flick(0f, -0.6f, 10);
-        Assert.True(rb.linearVelocity.y < 18f);
+        Assert.Equal(19.5f - 9.81f * Step + 10 * (25f - 9.81f) * Step, rb.linearVelocity.y, 2); // no vault in the cooldown, only the capped lift
         Assert.Single(Clones("Sparks"));
         Run(0.3f);
         Flick(0f, -0.6f, 2);
@@ -391,8 +391,8 @@ public class SwordHitTests : EngineTest
         }
         float tilt = new Vector2(0.3f, 1f).normalized.y;
         Assert.Equal(0.0, Lift(0.04f), 1e-4); // 2 units/s: below 3
-        Assert.Equal(tilt * (15f + 10f * 0.5f) * Step * Step, Lift(0.2f), 1e-4);
-        Assert.Equal(tilt * 25f * Step * Step, Lift(2f), 1e-4);
+        Assert.Equal(tilt * (15f + 10f * 0.5f) * Step, Lift(0.2f), 1e-4);
+        Assert.Equal(tilt * 25f * Step, Lift(2f), 1e-4); // more than gravity takes: the hero rises
     }
 
     // --- EnemyHealth ---
