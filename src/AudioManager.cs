@@ -96,6 +96,7 @@ public class AudioManager : MonoBehaviour
     private AudioSource musicSource;
     private AudioSource deflectSource;
     private Coroutine musicFadeCoroutine;
+    private Coroutine musicRestartCoroutine;
 
     /// <summary>
     /// Starting at -10 lets the first call in each category pass the interval check even at time
@@ -184,7 +185,7 @@ public class AudioManager : MonoBehaviour
         // coroutine instead of switching at once.
         if (restart && musicSource.isPlaying)
         {
-            StartCoroutine(RestartMusicRoutine(nextClip));
+            musicRestartCoroutine = StartCoroutine(RestartMusicRoutine(nextClip));
             return;
         }
 
@@ -195,6 +196,8 @@ public class AudioManager : MonoBehaviour
     public void StopMusic()
     {
         if (musicSource == null) return;
+        // A restart still waiting out its fade-out would start its track after this stop.
+        if (musicRestartCoroutine != null) StopCoroutine(musicRestartCoroutine);
         FadeOutAndStopMusic(musicFadeOutDuration);
     }
 

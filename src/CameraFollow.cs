@@ -42,6 +42,8 @@ public class CameraFollow : MonoBehaviour
 
     private Vector3 currentVelocity;
     private float initialZ;
+    private Coroutine shakeCoroutine;
+    private Vector3 unshakenOffset;
 
     private void Awake()
     {
@@ -147,30 +149,35 @@ public class CameraFollow : MonoBehaviour
     /// </summary>
     public void Shake(float intensity = 0.3f, float duration = 0.2f)
     {
-        StartCoroutine(ShakeCoroutine(intensity, duration));
+        // A new shake replaces a running one and starts from the offset it had before shaking.
+        if (shakeCoroutine != null)
+        {
+            StopCoroutine(shakeCoroutine);
+            offset = unshakenOffset;
+        }
+        shakeCoroutine = StartCoroutine(ShakeCoroutine(intensity, duration));
     }
 
     /// <summary>
     /// Shake jitters the offset, not the transform, so dead zone and smoothing soften it.
-    /// Overlapping shakes each restore the offset they captured, so the one that ends last can
-    /// bring back a shaken value.
     /// </summary>
     private System.Collections.IEnumerator ShakeCoroutine(float intensity, float duration)
     {
-        Vector3 originalOffset = offset;
+        unshakenOffset = offset;
         float elapsed = 0f;
 
         while (elapsed < duration)
         {
             float x = Random.Range(-1f, 1f) * intensity;
             float y = Random.Range(-1f, 1f) * intensity;
-            offset = originalOffset + new Vector3(x, y, 0f);
+            offset = unshakenOffset + new Vector3(x, y, 0f);
 
             elapsed += Time.deltaTime;
             yield return null;
         }
 
-        offset = originalOffset;
+        offset = unshakenOffset;
+        shakeCoroutine = null;
     }
 
     private void OnDrawGizmosSelected()

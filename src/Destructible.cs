@@ -156,8 +156,8 @@ public class Destructible : MonoBehaviour
         for (int i = 0; i < debrisCount; i++)
         {
             Vector2 spawnPos = (Vector2)transform.position + Random.insideUnitCircle * 0.5f;
-            // Random.rotation is a 3D rotation, so the debris can also be tilted around X and Y.
-            GameObject debris = Instantiate(debrisPrefab, spawnPos, Random.rotation);
+            // Turned only around Z, so 2D debris sprites stay flat to the camera.
+            GameObject debris = Instantiate(debrisPrefab, spawnPos, Quaternion.Euler(0f, 0f, Random.Range(0f, 360f)));
 
             Rigidbody2D rb = debris.GetComponent<Rigidbody2D>();
             if (rb != null)

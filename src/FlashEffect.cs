@@ -35,7 +35,7 @@ public class FlashEffect : MonoBehaviour
     private void Awake()
     {
         spriteRenderer = GetComponent<SpriteRenderer>();
-        originalMaterial = spriteRenderer.material;
+        originalMaterial = spriteRenderer.sharedMaterial;
         
         // Создаём уникальный материал для этого объекта
         SetupMaterial();

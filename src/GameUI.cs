@@ -170,8 +170,10 @@ public class GameUI : MonoBehaviour
         }
         
         // Subscribed once in Awake. OnEnable and OnDisable only enable or disable the action.
-        pauseAction.performed += _ => TogglePause();
+        pauseAction.performed += OnPausePerformed;
     }
+
+    private void OnPausePerformed(InputAction.CallbackContext context) => TogglePause();
 
     private void OnEnable()
     {
@@ -735,7 +737,13 @@ public class GameUI : MonoBehaviour
         }
         
         // Ждём
-        yield return new WaitForSeconds(backstabWarningDuration - 0.5f);
+        // Unscaled, so the warning also goes while a pause or an end screen has frozen time.
+        elapsed = 0f;
+        while (elapsed < backstabWarningDuration - 0.5f)
+        {
+            elapsed += Time.unscaledDeltaTime;
+            yield return null;
+        }
         
         // Скрываем
         backstabWarningText.gameObject.SetActive(false);
@@ -763,7 +771,7 @@ public class GameUI : MonoBehaviour
         }
 
         pauseAction.Disable();
-        pauseAction.performed -= _ => TogglePause();
+        pauseAction.performed -= OnPausePerformed;
     }
 
     private float scoreDisplayed;

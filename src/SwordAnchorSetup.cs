@@ -239,8 +239,8 @@ public class SwordAnchorSetup : MonoBehaviour
     public Vector2 GetWorldAnchorPosition()
     {
         // This uses the anchor from the last calculation; it is stale if fields change before
-        // GetAnchorPosition or Start runs again.
-        return (Vector2)transform.position + (Vector2)(transform.rotation * calculatedAnchor);
+        // GetAnchorPosition or Start runs again. Scale applies as it does to the joint's anchor.
+        return transform.TransformPoint(calculatedAnchor);
     }
 
     /// <summary>
@@ -266,9 +266,9 @@ public class SwordAnchorSetup : MonoBehaviour
                 break;
         }
         
-        // The tip is measured along transform.up from the pivot, so a top pivot gives the pivot
-        // itself.
-        return (Vector2)transform.position + (Vector2)(transform.up * tipOffset);
+        // The tip is measured along the local up axis from the pivot, scaled as the sword is, so a
+        // top pivot gives the pivot itself.
+        return transform.TransformPoint(Vector2.up * tipOffset);
     }
 
     /// <summary>
@@ -281,7 +281,7 @@ public class SwordAnchorSetup : MonoBehaviour
         CalculateAnchorPosition();
         
         // Позиция якоря
-        Vector2 worldAnchor = (Vector2)transform.position + (Vector2)(transform.rotation * calculatedAnchor);
+        Vector2 worldAnchor = transform.TransformPoint(calculatedAnchor);
         Gizmos.color = anchorColor;
         Gizmos.DrawWireSphere(worldAnchor, 0.1f);
         Gizmos.DrawLine(transform.position, worldAnchor);
@@ -308,7 +308,7 @@ public class SwordAnchorSetup : MonoBehaviour
                     break;
             }
             
-            Vector2 worldCOM = (Vector2)transform.position + (Vector2)(transform.up * comY);
+            Vector2 worldCOM = transform.TransformPoint(Vector2.up * comY);
             Gizmos.color = centerOfMassColor;
             Gizmos.DrawSphere(worldCOM, 0.08f);
         }

@@ -295,8 +295,12 @@ public class SwordController : MonoBehaviour {
     /// Устанавливает привязку (герой).
     /// </summary>
     public void SetTetherPoint(Transform point) {
-        // Hero collision is only ignored in Start, so a point assigned later does not get that
-        // setup.
         tetherPoint = point;
+
+        // As in Start, the sword does not collide with the hero it is tethered to.
+        Collider2D heroCollider = point != null ? point.GetComponentInParent<Collider2D>() : null;
+        if (heroCollider != null && swordCollider != null) {
+            Physics2D.IgnoreCollision(swordCollider, heroCollider);
+        }
     }
 }

@@ -70,11 +70,11 @@ public class SwordTrailController : MonoBehaviour
         }
 
         // Инициализируем материал для манипуляции alpha
-        if (trailRenderer.material != null)
+        if (trailRenderer.sharedMaterial != null)
         {
-            // The renderer's material is copied so that the changes do not affect other trails
-            // that share the asset.
-            trailMaterial = new Material(trailRenderer.material);
+            // The renderer's shared material is copied once so that the changes do not affect
+            // other trails that share the asset.
+            trailMaterial = new Material(trailRenderer.sharedMaterial);
             trailRenderer.material = trailMaterial;
             
             // The authored colours are saved once, and every alpha is scaled from them. If the

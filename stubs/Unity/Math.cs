@@ -289,7 +289,5 @@ namespace UnityEngine
                 return new Vector2(System.MathF.Cos(angle) * radius, System.MathF.Sin(angle) * radius);
             }
         }
-
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 }

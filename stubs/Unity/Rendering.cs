@@ -118,6 +118,9 @@ namespace UnityEngine
             set => materialValue = value;
         }
 
+        /// <summary>The same material: no per-renderer copy is made here.</summary>
+        public Material sharedMaterial => material;
+
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
