@@ -86,12 +86,7 @@ public class SwordController : MonoBehaviour {
         SetupCenterOfMass();
 
         // Не сталкивать меч с поверхностью героя (но взаимодействовать с землёй)
-        if (tetherPoint != null) {
-            Collider2D heroCollider = tetherPoint.GetComponentInParent<Collider2D>();
-            if (heroCollider != null && swordCollider != null) {
-                Physics2D.IgnoreCollision(swordCollider, heroCollider);
-            }
-        }
+        SetTetherPoint(tetherPoint);
     }
 
     private void SetupCenterOfMass() {
@@ -297,7 +292,7 @@ public class SwordController : MonoBehaviour {
     public void SetTetherPoint(Transform point) {
         tetherPoint = point;
 
-        // As in Start, the sword does not collide with the hero it is tethered to.
+        // The sword does not collide with the hero it is tethered to, whether set in Start or later.
         Collider2D heroCollider = point != null ? point.GetComponentInParent<Collider2D>() : null;
         if (heroCollider != null && swordCollider != null) {
             Physics2D.IgnoreCollision(swordCollider, heroCollider);
