@@ -9,7 +9,7 @@ using UnityEngine.Events;
 /// </summary>
 public class WaveManager : MonoBehaviour
 {
-    #region Фields
+    #region Fields
 
     [Header("Spawn Settings")]
     [Tooltip("Список типов врагов для спавна.")]
