@@ -146,8 +146,7 @@ public class HealFlyToUI : MonoBehaviour
         if (t > 0.7f)
         {
             // Alpha goes from 1 at t = 0.7 down to 0 at t = 1; at t = 0.85 it is 0.5.
-            float k = Mathf.InverseLerp(1f, 0.7f, t);
-            a = k;
+            a = Mathf.InverseLerp(1f, 0.7f, t);
         }
         canvasGroup.alpha = a;
     }

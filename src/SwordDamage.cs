@@ -246,10 +246,9 @@ public class SwordDamage : MonoBehaviour
         // Чтобы "убит" шаблоны не дублировались от нескольких коллизий в одном кадре/контакте
         if (killedNow)
         {
-            int k = enemyHealth.GetInstanceID();
-            if (!killFeedbackPlayed.Contains(k))
+            if (!killFeedbackPlayed.Contains(enemyId))
             {
-                killFeedbackPlayed.Add(k);
+                killFeedbackPlayed.Add(enemyId);
 
                 // Sound (отдельный шаблон для убийства)
                 PlayHitSound(killed: true);
