@@ -262,7 +262,7 @@ public class SwordControllerDeepest : MonoBehaviour {
     /// </summary>
     private Vector2 GetMouseWorldPosition() {
         Vector2 screenPos = Mouse.current.position.ReadValue();
-        return (Vector2)mainCamera.ScreenToWorldPoint(screenPos);
+        return mainCamera.ScreenToWorldPoint(screenPos);
     }
 
     #region Контакт с землёй
